@@ -140,7 +140,7 @@ namespace ObtaRen
                                 if (0 != PromtDict.ExpiresDate)
                                 {
                                     pDict.ExpiresDate = PromtDict.ExpiresDate;
-                                    pDict.SetupDate = pDict.SetupDate;
+                                    pDict.SetupDate = PromtDict.SetupDate;
                                 }
                                 Marshal.ReleaseComObject(PromtDict);
                                 PromtDict = null;

@@ -363,7 +363,7 @@ namespace ObtaRen
                     if (fi.Value.Direction != null)
                     {
                         element = xmlDoc.CreateElement(DICT_LASTMODIFIED_FIELD);
-                        element.InnerText = fi.Value.LastModified.ToString();
+                        element.InnerText = fi.Value.LastModified.ToString(new CultureInfo(1049));
                         insertedNode.AppendChild(element);
                     }
                     element = xmlDoc.CreateElement(LOCALES_TAG);
