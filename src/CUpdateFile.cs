@@ -108,8 +108,9 @@ namespace ObtaRen
             
             return bRetVal;
         }
-        public void Save(string FileName)
+        public bool Save(string FileName)
         {
+            bool bRetVal = false;
             try
             {
                 Crc32 crc = new Crc32();
@@ -127,16 +128,20 @@ namespace ObtaRen
 
                 // Получаем CRC файла
                 byte[] arrFile = new byte[br.BaseStream.Length];
+                br.BaseStream.Position = 0;
                 br.BaseStream.Read(arrFile, 0, (int)br.BaseStream.Length);
                 uint CRC = crc.ComputeChecksum(arrFile);
 
                 br.Write(CRC);                
                 br.Close();
                 fs.Close();            
+                bRetVal = true;
             }
             catch (DirectoryNotFoundException) {}
             catch (IOException) {}
             catch {}
+
+            return bRetVal;
         }
         public bool Open(string strFileName)
         {
@@ -169,6 +174,7 @@ namespace ObtaRen
                 brFile.BaseStream.Position = lFilesLen;
                 uint CRCBuffer = brFile.ReadUInt32();
                 byte[] arrBuff = new byte[lFilesLen];
+                brFile.BaseStream.Position = 0;
                 brFile.BaseStream.Read(arrBuff, 0, (int)lFilesLen);
                 Crc32 crc = new Crc32();
                 uint crc32 = crc.ComputeChecksum(arrBuff);
@@ -322,6 +328,8 @@ namespace ObtaRen
         private static int ReadAllBytesFromStream(Stream inStream, StringBuilder outStream)
         {
             int total = 0;
+            Decoder decoder = Encoding.UTF8.GetDecoder();
+            char[] chars = new char[Encoding.UTF8.GetMaxCharCount(1024)];
             while (true)
             {
                 byte[] buffer = new byte[1024];
@@ -329,7 +337,7 @@ namespace ObtaRen
                 if (bytesRead == 0)
                     break;
 
-                outStream.Append(Encoding.UTF8.GetString(buffer, 0, bytesRead));
+                outStream.Append(chars, 0, decoder.GetChars(buffer, 0, bytesRead, chars, 0));
                 total += bytesRead;
             }
 

@@ -85,7 +85,7 @@ namespace ObtaRen.Tests
         {
             CUpdateFile updateFile = new CUpdateFile();
             Assert.True(updateFile.ParseFileList(files));
-            updateFile.Save(Path.Combine(Updates, strGhostName + ".upd"));
+            Assert.True(updateFile.Save(Path.Combine(Updates, strGhostName + ".upd")));
             File.WriteAllText(Path.Combine(Updates, PRODUCT_ID), strGhostName);
         }
 

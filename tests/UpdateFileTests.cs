@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Text;
 using Xunit;
 
@@ -20,32 +21,44 @@ namespace ObtaRen.Tests
         {
             using (CTestInstall install = new CTestInstall())
             {
-                string strNote = Path.Combine(install.Root, "note.txt");
-                File.WriteAllText(strNote, "shared data");
+                string strNote = Path.Combine(install.Root, "note.bin");
+                byte[] arrNote = new byte[2000];
+                new Random(1).NextBytes(arrNote);
+                File.WriteAllBytes(strNote, arrNote);
                 string strDict = install.WriteDictionary(Path.Combine(install.Root, "medical.dct"), "{0A1B2C3D-4E5F-4061-8293-A4B5C6D7E8F9}");
                 DateTime dtModified = new DateTime(2026, 11, 30, 17, 45, 10);
                 string strPackage = Path.Combine(install.Root, "update.upd");
+                // A Russian description long enough that the config crosses a 1024-byte chunk
+                SDictLocaleInfo russian = new SDictLocaleInfo { ID = "1049", Name = "Медицина", Copyright = "(c) Медицина",
+                    Description = String.Concat(Enumerable.Repeat("Термины медицины. ", 100)) };
 
                 CUpdateFile packer = new CUpdateFile();
                 Assert.True(packer.ParseFileList(new Dictionary<string, SFileInfo> {
                     { strNote, CTestInstall.CopiedFile(dtModified) },
-                    { strDict, CTestInstall.ImportedDictionary(CTestInstall.Locale("1033", "Medical"), CTestInstall.Locale("1049", "Medicina")) } }));
-                packer.Save(strPackage);
+                    { strDict, CTestInstall.ImportedDictionary(CTestInstall.Locale("1033", "Medical"), russian) } }));
+                Assert.True(packer.Save(strPackage));
 
                 CUpdateFile updateFile = new CUpdateFile();
                 Assert.True(updateFile.Open(strPackage));
                 SFileInfo note = (SFileInfo)updateFile.FileList.GetValue(0);
                 SFileInfo dict = (SFileInfo)updateFile.FileList.GetValue(1);
-                Assert.Equal("shared data", File.ReadAllText(updateFile.Files[0]));
+                Assert.Equal(arrNote, File.ReadAllBytes(updateFile.Files[0]));
                 Assert.Equal(File.ReadAllText(strDict), File.ReadAllText(updateFile.Files[1]));
                 Assert.False(note.Imported);
                 Assert.Equal(dtModified, note.LastModified);
                 Assert.True(dict.Imported);
                 Assert.Equal("medical.dct", dict.FileName);
                 Assert.Equal(2, dict.LocaleInf.Length);
-                SDictLocaleInfo russian = dict.LocaleInf[1];
-                Assert.Equal(new[] { "1049", "Medicina", "Medicina terms", "(c) Medicina" },
-                    new[] { russian.ID, russian.Name, russian.Description, russian.Copyright });
+                SDictLocaleInfo opened = dict.LocaleInf[1];
+                Assert.Equal(new[] { russian.ID, russian.Name, russian.Description, russian.Copyright },
+                    new[] { opened.ID, opened.Name, opened.Description, opened.Copyright });
+
+                // The checksum covers the file's bytes: a changed byte of the note (stored as is) is refused
+                byte[] arrPackage = File.ReadAllBytes(strPackage);
+                arrPackage[Enumerable.Range(0, arrPackage.Length).First(i => arrPackage.Skip(i).Take(100).SequenceEqual(arrNote.Take(100)))] ^= 0x55;
+                File.WriteAllBytes(strPackage, arrPackage);
+                Assert.False(new CUpdateFile().Open(strPackage));
+                Assert.False(packer.Save(Path.Combine(install.Root, "missing", "update.upd")));
             }
         }
 
@@ -57,16 +70,15 @@ namespace ObtaRen.Tests
             byte[] arrConfig = Deflate(Encoding.UTF8.GetBytes(strXml));
             byte[] arrFile = Deflate(Encoding.UTF8.GetBytes("outside"));
             string strPackage = Path.GetTempFileName();
-            using (BinaryWriter writer = new BinaryWriter(File.Create(strPackage)))
-            {
-                writer.Write(8u);
-                writer.Write((uint)arrConfig.Length ^ 1024);
-                writer.Write((uint)arrFile.Length ^ 1024);
-                writer.Write(arrConfig);
-                writer.Write(arrFile);
-                // The checksum as CUpdateFile.Save writes it
-                writer.Write(new Crc32().ComputeChecksum(new byte[writer.BaseStream.Length]));
-            }
+            MemoryStream ms = new MemoryStream();
+            BinaryWriter writer = new BinaryWriter(ms);
+            writer.Write(8u);
+            writer.Write((uint)arrConfig.Length ^ 1024);
+            writer.Write((uint)arrFile.Length ^ 1024);
+            writer.Write(arrConfig);
+            writer.Write(arrFile);
+            writer.Write(new Crc32().ComputeChecksum(ms.ToArray()));
+            File.WriteAllBytes(strPackage, ms.ToArray());
 
             Assert.False(new CUpdateFile().Open(strPackage));
             File.Delete(strPackage);

@@ -25,4 +25,4 @@ files.Add("medical.dct", Fields(tFileInfo, new object[] { "Imported", true, "Dir
 
 object updateFile = Activator.CreateInstance(tUpdateFile, true);
 Console.WriteLine("ParseFileList: {0}", tUpdateFile.GetMethod("ParseFileList").Invoke(updateFile, new object[] { files }));
-tUpdateFile.GetMethod("Save").Invoke(updateFile, new object[] { "update-1.upd" });
+Console.WriteLine("Save: {0}", tUpdateFile.GetMethod("Save").Invoke(updateFile, new object[] { "update-1.upd" }));
