@@ -59,6 +59,7 @@ namespace ObtaRen
                             File.Copy(strPath, strFileName, true);
                             eventData.SetCurrentResult(Resources.FEATURE_REQ_RES_OK);
                         }
+                        key.Close();
                         // This returns true whether or not a copy was needed. It returns false
                         // only when the registry key is missing or the copy throws.
                         ret = true;
@@ -91,7 +92,7 @@ namespace ObtaRen
 
                     Interop.PDSETUPLib.Promt8DTSetupClass setupClass = new Interop.PDSETUPLib.Promt8DTSetupClass();
                     // Import goes ahead only when a locale entry with a non-empty ID was found.
-                    if (null != pDirections && null!= setupClass && localeInfo.ID.CompareTo("") != 0)
+                    if (null != pDirections && null!= setupClass && !String.IsNullOrEmpty(localeInfo.ID))
                     {
                         Guid ipromt8D = typeof(IPromtDictionaryCF3).GUID;
                         Guid classDict = typeof(PromtDictionaryClass).GUID;
@@ -106,6 +107,7 @@ namespace ObtaRen
                         if (0 == nResult)
                         {
                             System.Object obj = Marshal.GetObjectForIUnknown(ptrDict);
+                            Marshal.Release(ptrDict);
                             IPromtDictionaryCF3 dictClass = (IPromtDictionaryCF3)obj;
 
                             IPromtDictionary6 pDict = (IPromtDictionary6)(dictClass.Open2(16, strPath));
@@ -121,6 +123,8 @@ namespace ObtaRen
                             }
                             catch (Exception exp)
                             {
+                                Marshal.ReleaseComObject(pDict);
+                                Marshal.ReleaseComObject(dictClass);
                                 Marshal.ReleaseComObject(setupClass);
                                 CommonDefs.CoFreeUnusedLibraries();
                                 CPromtWebFeatures.Logging(exp);
@@ -239,6 +243,7 @@ namespace ObtaRen
                 // A missing value reads as 0 and gives an empty ID, so no locale entry will match.
                 int iLocalID = Convert.ToInt32(PromtKey.GetValue(CommonDefs.PROMT_LANG_ID, 0));
                 strLocalID = (0 != iLocalID) ? iLocalID.ToString() : "";
+                PromtKey.Close();
             }
 
             return strLocalID;

@@ -93,6 +93,7 @@ namespace ObtaRen
                         byte[] arrFile = new byte[fs.Length];
                         fs.Read(arrFile, 0, arrFile.Length);
                         MemoryStream ms = new MemoryStream((int)fs.Length);
+                        fs.Close();
                         deflate_stream = new DeflateStream(ms, CompressionMode.Compress, true);
                         deflate_stream.Write(arrFile, 0, arrFile.Length);
                         deflate_stream.Close();
@@ -100,8 +101,8 @@ namespace ObtaRen
                         m_Body.Write(ms.ToArray(), 0, (int)ms.Length);
                         ms.Close();
                     }
+                    bRetVal = true;
                 }
-                bRetVal = true;
             }
             catch (FileNotFoundException) {}
             catch {}
@@ -288,10 +289,11 @@ namespace ObtaRen
                     m_Body.Read(arrFile, 0, FileLen);
                     MemoryStream ms = new MemoryStream(arrFile);
                     DeflateStream deflate_stream = new DeflateStream(ms, CompressionMode.Decompress);
-                    FileStream fs = new FileStream(strTempFile, FileMode.CreateNew, FileAccess.Write, FileShare.None);
-                    ReadAllBytesFromStream(deflate_stream, fs);
+                    using (FileStream fs = new FileStream(strTempFile, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                    {
+                        ReadAllBytesFromStream(deflate_stream, fs);
+                    }
                     deflate_stream.Close();
-                    fs.Close();
                     m_Files.SetValue(strTempFile, i);
                 }
                 bRetVal = true;
@@ -368,7 +370,7 @@ namespace ObtaRen
                         element.InnerText = fi.Value.Direction;
                     }
                     insertedNode.AppendChild(element);
-                    if (fi.Value.Direction != null)
+                    if (!fi.Value.Imported)
                     {
                         element = xmlDoc.CreateElement(DICT_LASTMODIFIED_FIELD);
                         element.InnerText = fi.Value.LastModified.ToString(new CultureInfo(1049));
@@ -418,7 +420,7 @@ namespace ObtaRen
                 foreach (XmlNode node in xmlDoc.DocumentElement.ChildNodes)
                 {
                     SFileInfo fi = new SFileInfo();
-                    fi.FileName = node.SelectSingleNode(DICT_FILENAME_FIELD).InnerXml;
+                    fi.FileName = node.SelectSingleNode(DICT_FILENAME_FIELD).InnerText;
                     fi.Imported = node.SelectSingleNode(DICT_FILETYPE_FIELD).InnerText == "1" ? true : false;
                     fi.Direction = node.SelectSingleNode(DICT_DIRECTION_FIELD).InnerText;
                     if (fi.Imported)
