@@ -32,7 +32,7 @@ namespace ObtaRen
         private const string LOCALE_LANGID_FIELD = "ID";
         private const string LOCALE_NAMEDICT_FIELD = "Name";
         private const string LOCALE_DISCR_FIELD = "Desc";
-        private const string LOCALE_COPYRIGTH_FIELD = "Copyright";
+        private const string LOCALE_COPYRIGHT_FIELD = "Copyright";
         private string m_TempDir;
         private CopyFileInvoker m_fCopyFile;
         private ImportDictionaryInvoker m_fImportDict;
@@ -116,25 +116,25 @@ namespace ObtaRen
             {
                 Crc32 crc = new Crc32();
                 FileStream fs = new FileStream(FileName, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
-                BinaryWriter br = new BinaryWriter(fs);                
+                BinaryWriter bw = new BinaryWriter(fs);                
 
                 // Записываем смещения файлов обновления
-                br.Write((uint)(FIELD_SIZE * m_Header.Length));
+                bw.Write((uint)(FIELD_SIZE * m_Header.Length));
                 foreach (uint offset in m_Header)
                 {
-                    br.Write((uint)(offset ^ XOR_VAL));
+                    bw.Write(offset ^ XOR_VAL);
                 }
                 // Записываем содержимое файла обновления
-                br.Write(m_Body.GetBuffer());
+                bw.Write(m_Body.GetBuffer());
 
                 // Получаем CRC файла
-                byte[] arrFile = new byte[br.BaseStream.Length];
-                br.BaseStream.Position = 0;
-                br.BaseStream.Read(arrFile, 0, (int)br.BaseStream.Length);
+                byte[] arrFile = new byte[bw.BaseStream.Length];
+                bw.BaseStream.Position = 0;
+                bw.BaseStream.Read(arrFile, 0, (int)bw.BaseStream.Length);
                 uint CRC = crc.ComputeChecksum(arrFile);
 
-                br.Write(CRC);                
-                br.Close();
+                bw.Write(CRC);                
+                bw.Close();
                 fs.Close();            
                 bRetVal = true;
             }
@@ -153,7 +153,7 @@ namespace ObtaRen
                 BinaryReader br = new BinaryReader(fs);                
 
                 string strError;
-                bRetVal = UnzipUdpateFile(br, out strError);
+                bRetVal = UnzipUpdateFile(br, out strError);
 
                 fs.Close();
             }
@@ -161,7 +161,7 @@ namespace ObtaRen
 
             return bRetVal;
         }
-        public bool UnzipUdpateFile(BinaryReader brFile, out string ErrorDescription)
+        public bool UnzipUpdateFile(BinaryReader brFile, out string ErrorDescription)
         {
             bool bRetVal = false;
 
@@ -191,7 +191,7 @@ namespace ObtaRen
                     m_Header = Array.CreateInstance(typeof(uint), FilesCount);
                     for (int i = 0; i < FilesCount; i++)
                     {
-                        uint Val = (uint)(brFile.ReadUInt32() ^ XOR_VAL);
+                        uint Val = brFile.ReadUInt32() ^ XOR_VAL;
                         m_Header.SetValue(Val, i);
                         Offset += (i > 0 ? (int)Val : 0);
                     }
@@ -202,8 +202,7 @@ namespace ObtaRen
                     StringBuilder strXmlConfig = new StringBuilder();
                     ReadAllBytesFromStream(dstreamConfig, strXmlConfig);
                     dstreamConfig.Close();
-                    String strXml = strXmlConfig.ToString();
-                    if (ParseConfigFile(strXml))
+                    if (ParseConfigFile(strXmlConfig.ToString()))
                     {
                         m_Body.Write(brFile.ReadBytes(Offset), 0, Offset);   
                     }
@@ -391,7 +390,7 @@ namespace ObtaRen
                             attr = xmlDoc.CreateAttribute(LOCALE_NAMEDICT_FIELD);
                             attr.Value = dli.Name;
                             child.Attributes.Append(attr);
-                            attr = xmlDoc.CreateAttribute(LOCALE_COPYRIGTH_FIELD);
+                            attr = xmlDoc.CreateAttribute(LOCALE_COPYRIGHT_FIELD);
                             attr.Value = dli.Copyright;
                             child.Attributes.Append(attr);
                             attr = xmlDoc.CreateAttribute(LOCALE_DISCR_FIELD);
@@ -421,7 +420,7 @@ namespace ObtaRen
                 {
                     SFileInfo fi = new SFileInfo();
                     fi.FileName = node.SelectSingleNode(DICT_FILENAME_FIELD).InnerText;
-                    fi.Imported = node.SelectSingleNode(DICT_FILETYPE_FIELD).InnerText == "1" ? true : false;
+                    fi.Imported = node.SelectSingleNode(DICT_FILETYPE_FIELD).InnerText == "1";
                     fi.Direction = node.SelectSingleNode(DICT_DIRECTION_FIELD).InnerText;
                     if (fi.Imported)
                     {
@@ -431,7 +430,7 @@ namespace ObtaRen
                             SDictLocaleInfo dli = new SDictLocaleInfo();
                             dli.ID = Locales.Attributes[LOCALE_LANGID_FIELD].Value;
                             dli.Name = Locales.Attributes[LOCALE_NAMEDICT_FIELD].Value;
-                            dli.Copyright = Locales.Attributes[LOCALE_COPYRIGTH_FIELD].Value;
+                            dli.Copyright = Locales.Attributes[LOCALE_COPYRIGHT_FIELD].Value;
                             dli.Description = Locales.Attributes[LOCALE_DISCR_FIELD].Value;
 
                             if (fi.LocaleInf == null)
@@ -444,9 +443,7 @@ namespace ObtaRen
                     }
                     else
                     {
-                        IFormatProvider ifp = new CultureInfo(1049);
-                        DateTime dt = DateTime.Parse(node.SelectSingleNode(DICT_LASTMODIFIED_FIELD).InnerText, ifp);
-                        fi.LastModified = dt;
+                        fi.LastModified = DateTime.Parse(node.SelectSingleNode(DICT_LASTMODIFIED_FIELD).InnerText, new CultureInfo(1049));
                     }
                     m_FileList.SetValue(fi, i++);
                 }
