@@ -20,7 +20,7 @@ namespace ObtaRen
 
     internal static class CDictionaryInstaller
     {
-        private delegate void addingInfo(string strField, String strValue);
+        private delegate void addingInfo(string strValue, String strField);
 
         private enum tagPDSETUPIMPORTFLAGS : int
         {
@@ -94,7 +94,7 @@ namespace ObtaRen
                     // Import goes ahead only when a locale entry with a non-empty ID was found.
                     if (null != pDirections && null!= setupClass && !String.IsNullOrEmpty(localeInfo.ID))
                     {
-                        Guid ipromt8D = typeof(IPromtDictionaryCF3).GUID;
+                        Guid iidDictFactory = typeof(IPromtDictionaryCF3).GUID;
                         Guid classDict = typeof(PromtDictionaryClass).GUID;
                         Guid guidDict = new Guid();
                         IntPtr ptrDict = new System.IntPtr();
@@ -103,7 +103,7 @@ namespace ObtaRen
 
                         // Context 1 is CLSCTX_INPROC_SERVER. A result of 0 is S_OK, and any other
                         // result skips the import and leaves ret false.
-                        int nResult = CommonDefs.CoGetClassObject(ref classDict, 1, System.IntPtr.Zero, ref ipromt8D, out ptrDict);
+                        int nResult = CommonDefs.CoGetClassObject(ref classDict, 1, System.IntPtr.Zero, ref iidDictFactory, out ptrDict);
                         if (0 == nResult)
                         {
                             System.Object obj = Marshal.GetObjectForIUnknown(ptrDict);
@@ -167,13 +167,13 @@ namespace ObtaRen
                                 // passed by ref as the buffer start. An empty value has no element
                                 // 0 and throws; the outer catch logs that and the method returns
                                 // false.
-                                addingInfo dictProp = (param, value) =>
+                                addingInfo dictProp = (value, field) =>
                                 {
-                                    byte[] byteParam = Encoding.Unicode.GetBytes(param);
-                                    sbyte[] sByteParam = new sbyte[byteParam.Length];
-                                    Buffer.BlockCopy(byteParam, 0, sByteParam, 0, byteParam.Length);
+                                    byte[] byteValue = Encoding.Unicode.GetBytes(value);
+                                    sbyte[] sByteValue = new sbyte[byteValue.Length];
+                                    Buffer.BlockCopy(byteValue, 0, sByteValue, 0, byteValue.Length);
 
-                                    pDict.PutDictInfoProp(value, sByteParam.Length, ref sByteParam[0]);
+                                    pDict.PutDictInfoProp(field, sByteValue.Length, ref sByteValue[0]);
                                 };
                                 // An empty result from UpdateDictName falls back to the locale
                                 // name.
@@ -235,43 +235,43 @@ namespace ObtaRen
 
         static String GetLocaleProduct()
         {
-            String strLocalID = "";
+            String strLocaleID = "";
 
             RegistryKey PromtKey = Registry.LocalMachine.OpenSubKey(CommonDefs.PROMT_REG_KEY);
             if (null != PromtKey)
             {
                 // A missing value reads as 0 and gives an empty ID, so no locale entry will match.
-                int iLocalID = Convert.ToInt32(PromtKey.GetValue(CommonDefs.PROMT_LANG_ID, 0));
-                strLocalID = (0 != iLocalID) ? iLocalID.ToString() : "";
+                int iLocaleID = Convert.ToInt32(PromtKey.GetValue(CommonDefs.PROMT_LANG_ID, 0));
+                strLocaleID = (0 != iLocaleID) ? iLocaleID.ToString() : "";
                 PromtKey.Close();
             }
 
-            return strLocalID;
+            return strLocaleID;
         }
 
         static String GetDirectionByID(int Id)
         {
-            Dictionary<String, String> ns1 = new Dictionary<String, String>();
-            ns1.Add(Convert.ToString(1), "E");
-            ns1.Add(Convert.ToString(2), "R");
-            ns1.Add(Convert.ToString(4), "G");
-            ns1.Add(Convert.ToString(8), "F");
-            ns1.Add(Convert.ToString(16), "I");
-            ns1.Add(Convert.ToString(32), "S");
-            ns1.Add(Convert.ToString(64), "P");
-            ns1.Add(Convert.ToString(128), "U");
-            ns1.Add(Convert.ToString(256), "L");
+            Dictionary<String, String> mapLangCodes = new Dictionary<String, String>();
+            mapLangCodes.Add(Convert.ToString(1), "E");
+            mapLangCodes.Add(Convert.ToString(2), "R");
+            mapLangCodes.Add(Convert.ToString(4), "G");
+            mapLangCodes.Add(Convert.ToString(8), "F");
+            mapLangCodes.Add(Convert.ToString(16), "I");
+            mapLangCodes.Add(Convert.ToString(32), "S");
+            mapLangCodes.Add(Convert.ToString(64), "P");
+            mapLangCodes.Add(Convert.ToString(128), "U");
+            mapLangCodes.Add(Convert.ToString(256), "L");
 
             // The low 16 bits hold the source language and the high 16 bits the target, each as a
             // single flag. For example, 0x00020001 gives "E" + "R" = "ER". A value missing from
             // the table is logged, and the method returns an empty string.
-            String strCommon = Convert.ToString((ushort)((Id & 0xFFFF)));
-            String strRare = Convert.ToString((ushort)(Id >> 16));
+            String strSource = Convert.ToString((ushort)((Id & 0xFFFF)));
+            String strTarget = Convert.ToString((ushort)(Id >> 16));
             string strDirection = "";
 
             try
             {
-                strDirection = ns1[strCommon] + ns1[strRare];
+                strDirection = mapLangCodes[strSource] + mapLangCodes[strTarget];
             }
             catch (Exception exp)
             {
