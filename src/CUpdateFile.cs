@@ -326,7 +326,7 @@ namespace ObtaRen
 
             return total;
         }
-        private static int ReadAllBytesFromStream(Stream inStream, StringBuilder outStream)
+        private static int ReadAllBytesFromStream(Stream inStream, StringBuilder outText)
         {
             int total = 0;
             Decoder decoder = Encoding.UTF8.GetDecoder();
@@ -338,7 +338,7 @@ namespace ObtaRen
                 if (bytesRead == 0)
                     break;
 
-                outStream.Append(chars, 0, decoder.GetChars(buffer, 0, bytesRead, chars, 0));
+                outText.Append(chars, 0, decoder.GetChars(buffer, 0, bytesRead, chars, 0));
                 total += bytesRead;
             }
 
